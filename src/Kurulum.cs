@@ -26,6 +26,7 @@ namespace NorroDex
         private RadioButton rbLite, rbPlus, rbPro;
         private RadioButton rbR0, rbR1, rbR2, rbR3;
         private Label lblRisk;
+        private System.Windows.Forms.Panel pnlRisk;  // own group for the risk row, apart from the package buttons
         private TextBox txtAnahtar, txtSembol, txtLog;
         private CheckBox chkRisk;
         private Button btnKur, btnSite;
@@ -62,6 +63,8 @@ namespace NorroDex
             rbPlus.Checked = true;
             rbPro = Radyo("Pro  -  AI plan, you choose risk 0.5% / 1% / 2%", 20, 224);
             lblRisk = Etiket("Risk per trade:", 44, 254, 110, 20);
+            pnlRisk = new System.Windows.Forms.Panel { Left = 150, Top = 252, Width = 474, Height = 24, BackColor = Arka };
+            Controls.Add(pnlRisk);
             rbR0 = RadyoK("Let the robot decide", 150, 252, 160);
             rbR0.Checked = true;
             rbR1 = RadyoK("Low 0.5%", 312, 252, 85);
@@ -122,8 +125,8 @@ namespace NorroDex
 
         private RadioButton RadyoK(string s, int x, int y, int w)
         {
-            RadioButton r = new RadioButton { Text = s, Left = x, Top = y, Width = w, Height = 24, ForeColor = Yazi, BackColor = Arka };
-            Controls.Add(r);
+            RadioButton r = new RadioButton { Text = s, Left = x - pnlRisk.Left, Top = y - pnlRisk.Top, Width = w, Height = 24, ForeColor = Yazi, BackColor = Arka };
+            pnlRisk.Controls.Add(r);
             return r;
         }
 
