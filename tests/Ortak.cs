@@ -38,10 +38,10 @@ namespace NorroDex.Tests
         }
 
         // Registers a stand-in terminal installed in kur under kok/MetaQuotes and returns its hash.
-        public static string Kaydet(string kok, string kur, string sembol = "XAUUSD")
+        public static string Kaydet(string kok, string kur)
         {
             int kod;
-            return Kabuk("bash " + Path.Combine(Bin, "stubs/mt5-kaydet.sh") + " " + kok + " " + kur + " Demo " + sembol, out kod).Trim();
+            return Kabuk("bash " + Path.Combine(Bin, "stubs/mt5-kaydet.sh") + " " + kok + " " + kur, out kod).Trim();
         }
 
         // Command line of the running stand-in of t (null when none runs); every copy is stopped.

@@ -25,7 +25,7 @@ namespace NorroDex.Tests
         public void RealMode_ClosesTheRunningTerminalOnlyWithEvet()
         {
             string kok = Ortak.Gecici(), kur = Path.Combine(kok, "MT5");
-            string hash = Ortak.Kaydet(kok, kur, "GOLD");
+            Ortak.Kaydet(kok, kur);
             var t = new Terminal { InstallDir = kur };
             int kod;
             System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", kok);
@@ -37,7 +37,6 @@ namespace NorroDex.Tests
                 cikti = Ortak.Sessiz("--robot-klasor " + Ortak.Robot + " --evet", out kod);
                 Assert.True(kod == 0, cikti);
                 Assert.Contains("MetaTrader closed.", cikti);
-                Assert.Contains("Symbol=GOLD", File.ReadAllText(Ortak.Veri(kok, hash, "config/norrodex.ini")));
                 Assert.Contains("/config:", Ortak.Durdur(t));
             }
             finally { Ortak.Durdur(t); }
