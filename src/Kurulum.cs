@@ -217,12 +217,12 @@ namespace NorroDex
                     // If closing the terminal fails, stop before installing anything.
                     if (!Cekirdek.Kapat(t, Yaz, false)) return;
                 }
-                string robotExe, chartTpl;
-                if (!Cekirdek.Kur(t, ayar, Yaz, out robotExe, out chartTpl)) { Yaz("Installation failed. Nothing was started."); return; }
+                string iniYolu, sembol;
+                if (!Cekirdek.Kur(t, ayar, Yaz, out iniYolu, out sembol)) { Yaz("Installation failed. Nothing was started."); return; }
                 // Whether web requests ended up allowed changes the closing instructions that
                 // SonTalimat prints.
                 bool webAcik = Cekirdek.WebRequestIzni(t, Yaz);
-                try { Cekirdek.Baslat(t, robotExe, Yaz, false); }
+                try { Cekirdek.Baslat(t, iniYolu, Yaz, false); }
                 catch (Exception ex) { Yaz("ERROR starting MetaTrader: " + ex.Message); return; }
                 Yaz("");
                 Yaz(Cekirdek.SonTalimat(webAcik));
@@ -299,12 +299,12 @@ namespace NorroDex
             // closed. A running terminal is closed only when --evet is given.
             if (!sahte && !Var(args, "--evet") && Cekirdek.MtCalisiyor(t, out calisan)) { yaz("MetaTrader is running; pass --evet to allow closing it."); return 3; }
             if (!Cekirdek.Kapat(t, yaz, sahte)) return 3;
-            string robotExe, chartTpl;
-            if (!Cekirdek.Kur(t, ayar, yaz, out robotExe, out chartTpl)) return 1;
+            string iniYolu, sembol;
+            if (!Cekirdek.Kur(t, ayar, yaz, out iniYolu, out sembol)) return 1;
             Cekirdek.WebRequestIzni(t, yaz);
             // MetaTrader is restarted only with --evet or in fake mode. Otherwise the files are
             // installed but the terminal stays closed.
-            if (sahte || Var(args, "--evet")) Cekirdek.Baslat(t, robotExe, yaz, sahte);
+            if (sahte || Var(args, "--evet")) Cekirdek.Baslat(t, iniYolu, yaz, sahte);
             else yaz("(--evet not given: MetaTrader not started)");
             yaz("OK");
             return 0;
