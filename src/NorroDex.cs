@@ -215,8 +215,8 @@ namespace NorroDex
             string kaynak = RobotKaynak(paketAd, a.RobotKlasor);
             if (kaynak == null) { log("ERROR: robot file EVROMEX_Robot_" + paketAd + ".ex5 not found next to the installer (robot folder)."); return false; }
 
-            string dataDir = Path.Combine(t.DataDir, "MQL5");
-            string expertDir = Path.Combine(dataDir, @"Experts\EVROMEX");
+            string mql5Dir = Path.Combine(t.DataDir, "MQL5");
+            string expertDir = Path.Combine(mql5Dir, @"Experts\EVROMEX");
             string hedef = Path.Combine(expertDir, "EVROMEX_Robot_" + paketAd + ".ex5");
             try
             {
@@ -256,7 +256,7 @@ namespace NorroDex
                 if (paketAd == "Pro") { set.Append("InpRiskSeviye=" + a.Risk + "\r\n"); log("Risk level (Pro): " + RiskAd(a.Risk)); }
                 if (!string.IsNullOrEmpty(a.Anahtar)) set.Append("InpLisansAnahtari=" + a.Anahtar + "\r\n");
                 string setAd = "NorroDex.set";
-                Yaz(Path.Combine(dataDir, @"Presets\" + setAd), set.ToString());
+                Yaz(Path.Combine(mql5Dir, @"Presets\" + setAd), set.ToString());
                 log("Preset written: MQL5\\Presets\\" + setAd + (a.RiskKabul ? " (risk disclosure accepted)" : " (risk disclosure NOT accepted - robot will not open trades until ticked)"));
 
                 if (!string.IsNullOrEmpty(a.Anahtar))
