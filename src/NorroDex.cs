@@ -39,8 +39,8 @@ namespace NorroDex
         // Web Request host
         public const string WorkerUrl = "https://api.vendor.example";
         /// <summary>
-        /// Keep in step with IzinliUrller, the host in the manual-step message and SonTalimat. They
-        /// repeat these addresses as literals.
+        /// IzinliUrller allows both hosts. The manual-step message and SonTalimat repeat WorkerUrl
+        /// as a literal: keep them in step.
         /// </summary>
         public const string EskiWorkerUrl = "https://api-old.vendor.example";
 
@@ -309,8 +309,8 @@ namespace NorroDex
         // Returns true on success.
         // ============================================================
         private static string[] IzinliUrller = new string[] {
-            "https://api.vendor.example",          // Web Request host
-            "https://api-old.vendor.example"       // previous host
+            WorkerUrl,          // Web Request host
+            EskiWorkerUrl       // previous host
         };
 
         /// <summary>
